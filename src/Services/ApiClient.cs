@@ -493,3 +493,24 @@ internal sealed record TrialStatus(
     long TrialDaysLimit,
     bool CanStartToday = false,
     string Tier = "free");
+
+/// <summary>
+/// The account's recorded usage against its allowance, fetched from
+/// /api/usage/status.
+/// </summary>
+internal sealed record UsageStatus(
+    bool IsPaid,
+    long UsedSeconds,
+    long RemainingSeconds,
+    long LimitSeconds,
+    string Tier = "free");
+
+/// <summary>
+/// The server's totals after /api/usage/record has taken the posted
+/// seconds off what remains.
+/// </summary>
+internal sealed record UsageRecordResult(
+    long RecordedSeconds,
+    long UsedSeconds,
+    long RemainingSeconds,
+    bool LimitReached);

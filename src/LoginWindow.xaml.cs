@@ -397,24 +397,10 @@ public partial class LoginWindow : Window
         };
         _statusTimer.Start();
 
-        // Every known setting is copied from the stored instance into the new one. A property not
-        // listed here takes whatever a new AppSettings instance starts with, so new properties
-        // must be added here and in AdjustOpacity.
-        var s = AppSettingsStore.Load();
-        AppSettingsStore.Save(new AppSettings
-        {
-            SpeechModelPath = s.SpeechModelPath,
-            AudioSourceIndex = s.AudioSourceIndex,
-            CaptureSystemAudio = s.CaptureSystemAudio,
-            HideFromCapture = s.HideFromCapture,
-            WindowOpacity = Opacity,
-            FontColorIndex = s.FontColorIndex,
-            HardBlackTheme = _isHardBlack,
-            ResponseFontSize = s.ResponseFontSize,
-            JobDescription = s.JobDescription,
-            TargetRole = s.TargetRole,
-            UseJobContext = s.UseJobContext
-        });
+        // The stored settings are copied whole with a with expression, so every other setting,
+        // including any added later, survives; only opacity and theme change, here and in
+        // AdjustOpacity.
+        AppSettingsStore.Save(AppSettingsStore.Load() with { WindowOpacity = Opacity, HardBlackTheme = _isHardBlack });
     }
 
     /// <summary>
@@ -444,21 +430,7 @@ public partial class LoginWindow : Window
         };
         _statusTimer.Start();
 
-        var s = AppSettingsStore.Load();
-        AppSettingsStore.Save(new AppSettings
-        {
-            SpeechModelPath = s.SpeechModelPath,
-            AudioSourceIndex = s.AudioSourceIndex,
-            CaptureSystemAudio = s.CaptureSystemAudio,
-            HideFromCapture = s.HideFromCapture,
-            WindowOpacity = next,
-            FontColorIndex = s.FontColorIndex,
-            HardBlackTheme = _isHardBlack,
-            ResponseFontSize = s.ResponseFontSize,
-            JobDescription = s.JobDescription,
-            TargetRole = s.TargetRole,
-            UseJobContext = s.UseJobContext
-        });
+        AppSettingsStore.Save(AppSettingsStore.Load() with { WindowOpacity = next, HardBlackTheme = _isHardBlack });
     }
 
     /// <summary>

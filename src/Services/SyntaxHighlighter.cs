@@ -318,6 +318,9 @@ namespace ScreenAssist.Services
                 if (char.IsLetter(c) || c == '_' || (c == '$' && (langKey == "bash" || langKey == "powershell" || langKey == "javascript" || langKey == "typescript")))
                 {
                     int start = i;
+                    // The first character is taken before the loop, because the loop does not
+                    // accept '$': "$HOME" is one word, and a lone '$' still moves the scan on.
+                    i++;
                     while (i < n && (char.IsLetterOrDigit(code[i]) || code[i] == '_')) i++;
                     // Letters, digits and underscores form the word, so "foo_bar2" is one token,
                     // while dots split member access into separate words.

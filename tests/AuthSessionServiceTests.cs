@@ -6,14 +6,14 @@ namespace ScreenAssist.Tests;
 [Collection(nameof(StandIn))]
 public sealed class AuthSessionServiceTests
 {
+    private readonly StandIn _backend;
+
     public AuthSessionServiceTests(StandIn backend)
     {
         StandIn.Use(backend.CurrentUrl);
         _backend = backend;
         File.Delete(backend.OpenedUrlFile);
     }
-
-    private readonly StandIn _backend;
 
     [Fact]
     public async Task CreateAccountThenSignIn_FillsCurrentWithTheBackendsSession()

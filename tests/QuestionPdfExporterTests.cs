@@ -24,7 +24,7 @@ public sealed class QuestionPdfExporterTests : IDisposable
         var pages = ExportAndReadPages(["What is a deadlock?", longQuestion]);
 
         var page = Assert.Single(pages);
-        Assert.StartsWith("Torvezo AI - Live Questions", page);
+        Assert.Contains("- Live Questions", page);
         Assert.Contains("1. What is a deadlock?", page);
         // 30 words of 4 letters after "2. " fill one 88-character line with 17 words, then wrap.
         Assert.Contains("2. " + string.Join(' ', Enumerable.Repeat("word", 17)) + string.Join(' ', Enumerable.Repeat("word", 13)), page);

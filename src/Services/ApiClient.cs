@@ -165,22 +165,7 @@ internal static class ScreenAssistApiClient
 
         if (!response.IsSuccessStatusCode)
         {
-            var error = await response.Content.ReadAsStringAsync(token);
-            string? detail = null;
-            // Uses the body's detail string as the exception message when it parses. For example,
-            // a 500 with a body that is not JSON gives "Request failed (500).".
-            try 
-            {
-                using var doc = JsonDocument.Parse(error);
-                var root = doc.RootElement;
-                if (root.TryGetProperty("detail", out var d))
-                {
-                    detail = d.GetString();
-                }
-            }
-            catch (JsonException) { }
-
-            throw new HttpRequestException(detail ?? $"Request failed ({(int)response.StatusCode}).");
+            await ThrowRequestFailedAsync(response, token);
         }
 
         await using var stream = await response.Content.ReadAsStreamAsync(token);
@@ -214,6 +199,30 @@ internal static class ScreenAssistApiClient
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Always throws, for a failed response. AuthSessionService shares it, so sign-in failures
+    /// carry the backend's detail in the same way.
+    /// </summary>
+    internal static async Task ThrowRequestFailedAsync(HttpResponseMessage response, CancellationToken token)
+    {
+        var error = await response.Content.ReadAsStringAsync(token);
+        string? detail = null;
+        // Uses the body's detail string as the exception message when it parses. For example,
+        // a 500 with a body that is not JSON gives "Request failed (500).".
+        try 
+        {
+            using var doc = JsonDocument.Parse(error);
+            var root = doc.RootElement;
+            if (root.TryGetProperty("detail", out var d))
+            {
+                detail = d.GetString();
+            }
+        }
+        catch (JsonException) { }
+
+        throw new HttpRequestException(detail ?? $"Request failed ({(int)response.StatusCode}).");
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace ScreenAssist.Services;
 
@@ -81,20 +80,11 @@ internal static class AuthSessionService
         request.Headers.Add("X-Client-Version", AppVersionCheck.CurrentVersion);
 
         var response = await Http.SendAsync(request, token);
-        if (response.IsSuccessStatusCode) return response;
-
-        using (response)
+        if (!response.IsSuccessStatusCode)
         {
-            string? detail = null;
-            try
-            {
-                using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-                if (doc.RootElement.TryGetProperty("detail", out var d)) detail = d.GetString();
-            }
-            catch (JsonException) { }
-
-            throw new HttpRequestException(detail ?? $"Request failed ({(int)response.StatusCode}).");
+            using (response) await ScreenAssistApiClient.ThrowRequestFailedAsync(response, token);
         }
+        return response;
     }
 
     private static async Task SetSessionAsync(HttpResponseMessage response, CancellationToken token = default)

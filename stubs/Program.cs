@@ -22,6 +22,8 @@ StandInBackend.Build(args).Run();
 public static class StandInBackend
 {
     private const int TrialDaysLimit = 3;
+    private const string InvalidEmail = "Please enter a valid email address.";
+    private const string TrialUsedUp = "Your free trial is used up. Please upgrade your plan.";
     private static readonly Regex EmailPattern = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
     private static readonly string[] QuestionWords =
         ["what", "why", "how", "when", "where", "who", "which", "can", "could", "would", "should",
@@ -111,7 +113,7 @@ public static class StandInBackend
 
         app.MapPost("/api/auth/signup", (Credentials body) =>
         {
-            if (!EmailPattern.IsMatch(body.Email ?? "")) return Fail(HttpStatusCode.BadRequest, "Please enter a valid email address.");
+            if (!EmailPattern.IsMatch(body.Email ?? "")) return Fail(HttpStatusCode.BadRequest, InvalidEmail);
             if ((body.Password ?? "").Length < 6) return Fail(HttpStatusCode.BadRequest, "The password must be at least 6 characters.");
             var account = new Account(body.Email!, body.Password);
             lock (gate)
@@ -132,7 +134,7 @@ public static class StandInBackend
 
         app.MapPost("/api/auth/password-reset", (Credentials body) =>
         {
-            if (!EmailPattern.IsMatch(body.Email ?? "")) return Fail(HttpStatusCode.BadRequest, "Please enter a valid email address.");
+            if (!EmailPattern.IsMatch(body.Email ?? "")) return Fail(HttpStatusCode.BadRequest, InvalidEmail);
             Console.WriteLine($"Password reset mail to {body.Email}: follow the link in this mail to choose a new password.");
             return Results.Ok();
         });
@@ -149,7 +151,7 @@ public static class StandInBackend
         {
             var form = await request.ReadFormAsync();
             string email = form["email"].ToString(), state = form["state"].ToString();
-            if (!EmailPattern.IsMatch(email) || state.Length == 0) return Results.Content("Please enter a valid email address.", "text/html", statusCode: 400);
+            if (!EmailPattern.IsMatch(email) || state.Length == 0) return Results.Content(InvalidEmail, "text/html", statusCode: 400);
             Account account;
             lock (gate)
             {
@@ -187,7 +189,7 @@ public static class StandInBackend
             var account = Caller(context);
             lock (gate)
             {
-                if (!CanStartToday(account)) return Fail(HttpStatusCode.PaymentRequired, "Your free trial is used up. Please upgrade your plan.");
+                if (!CanStartToday(account)) return Fail(HttpStatusCode.PaymentRequired, TrialUsedUp);
                 account.TrialDays.Add(DateOnly.FromDateTime(DateTime.Now));
                 return Results.Ok();
             }
@@ -227,7 +229,7 @@ public static class StandInBackend
             if (IsOutdated(context.Request)) return Fail(HttpStatusCode.UpgradeRequired, "This version is no longer supported. Please update.");
             lock (gate)
             {
-                return Remaining(Caller(context)) > 0 ? null : Fail(HttpStatusCode.PaymentRequired, "Your free trial is used up. Please upgrade your plan.");
+                return Remaining(Caller(context)) > 0 ? null : Fail(HttpStatusCode.PaymentRequired, TrialUsedUp);
             }
         }
 

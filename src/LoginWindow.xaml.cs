@@ -477,13 +477,18 @@ public partial class LoginWindow : Window
         // locked.
         SetBusy(true, "Opening browser for Google sign-in…", true);
 
-        _googleCts = new CancellationTokenSource();
+        var cts = new CancellationTokenSource();
+        _googleCts = cts;
 
         try
         {
-            await AuthSessionService.SignInWithGoogleAsync(_googleCts.Token);
+            await AuthSessionService.SignInWithGoogleAsync(cts.Token);
             // Setting DialogResult closes the dialog and returns true to the ShowDialog caller.
             DialogResult = true;
+        }
+        catch (Exception) when (_googleCts != cts)
+        {
+            // A newer action cancelled this attempt and owns the status and controls now.
         }
         catch (OperationCanceledException)
         {
@@ -504,10 +509,15 @@ public partial class LoginWindow : Window
         }
         finally
         {
-            // Runs on every outcome, resetting the same state CancelGoogleSignIn resets.
-            _isWaitingForGoogle = false;
-            CancelGoogleButton.Visibility = Visibility.Collapsed;
-            SetBusy(false);
+            // Runs on every outcome of the current attempt, resetting the same state
+            // CancelGoogleSignIn resets; a superseded attempt leaves it to the newer action.
+            if (_googleCts == cts)
+            {
+                _googleCts = null;
+                _isWaitingForGoogle = false;
+                CancelGoogleButton.Visibility = Visibility.Collapsed;
+                SetBusy(false);
+            }
         }
     }
 

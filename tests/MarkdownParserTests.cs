@@ -41,6 +41,8 @@ public sealed class MarkdownParserTests
         Assert.Equal([(ResponseBlockType.CodeBlock, "x = 1;\ny = 2;\nreturn x + y;", null)], Blocks("x = 1;\ny = 2;\nreturn x + y;"));
         Assert.Equal([(ResponseBlockType.TerminalText, "A deadlock is two threads waiting on each other.", null)],
             Blocks("A deadlock is two threads waiting on each other."));
+        Assert.Equal([(ResponseBlockType.TerminalText, "Let me explain how a deadlock happens.", null)],
+            Blocks("Let me explain how a deadlock happens."));
         Assert.Empty(Blocks(" \n "));
     }
 

@@ -217,12 +217,13 @@ public static class MarkdownParser
 
         // Strip single-$ delimiters that wrap actual LaTeX math:
         // the span must contain a backslash command (\frac, \log) or one of =, _, ^.
-        // This preserves literal currency values such as $20.
-        result = Regex.Replace(result, @"\$(?=[^$\r\n]*(?:\\[A-Za-z]|[=_^]))([^$\r\n]+)\$", "$1");
+        // This preserves literal currency values such as $20, and a $ followed by a digit never
+        // closes a span, so "$20 x 12 = $240" keeps both prices.
+        result = Regex.Replace(result, @"\$(?=[^$\r\n]*(?:\\[A-Za-z]|[=_^]))([^$\r\n]+)\$(?!\d)", "$1");
 
         // Robustly strip single-$ delimiters wrapping inline math expressions containing parentheses
         // (e.g. $ \log_a(xy)=\log_a(x)+\log_a(y) $)
-        result = Regex.Replace(result, @"\$([^$\r\n]*\([^$\r\n]*\)[^$\r\n]*)\$", "$1");
+        result = Regex.Replace(result, @"\$([^$\r\n]*\([^$\r\n]*\)[^$\r\n]*)\$(?!\d)", "$1");
 
         // Strip single-$ delimiters wrapping single-letter variables with optional subscripts/superscripts
         // (e.g. $x^2$, $e_i$) so they render as plain text.
@@ -255,15 +256,15 @@ public static class MarkdownParser
         // Convert \frac{a}{b} → (a)/(b) iteratively for unlimited nesting depth
         string prev;
         // The loop also handles a fraction nested in the numerator. \frac{\frac{a}{b}}{c} first
-        // has only its inner fraction rewritten, leaving \frac{(a)/(b)}{c}, and the next pass
-        // turns that into ((a)/(b))/(c).
+        // becomes (\frac{a}{b})/(c), and the next pass turns that into ((a)/(b))/(c).
         do
         {
             prev = result;
-            // Matches a \frac whose numerator holds no braces and whose denominator may hold one
-            // level of them. The loop repeats until a pass changes nothing. \frac{1}{\frac{a}{b}}
-            // becomes (1)/(\frac{a}{b}) on the first pass and (1)/((a)/(b)) on the second.
-            result = Regex.Replace(result, @"\\frac\{([^{}]*)\}\{((?:[^{}]|\{[^{}]*\})*)\}", "($1)/($2)");
+            // Matches a \frac whose numerator and denominator may each hold one level of braces,
+            // such as \frac{x^{2}}{y}. The loop repeats until a pass changes nothing.
+            // \frac{1}{\frac{a}{b}} becomes (1)/(\frac{a}{b}) on the first pass and (1)/((a)/(b))
+            // on the second.
+            result = Regex.Replace(result, @"\\frac\{((?:[^{}]|\{[^{}]*\})*)\}\{((?:[^{}]|\{[^{}]*\})*)\}", "($1)/($2)");
         }
         while (!string.Equals(prev, result, StringComparison.Ordinal));
 
@@ -561,9 +562,10 @@ public static class MarkdownParser
         var firstLine = lines[0].Trim();
         foreach (var start in codeStarters)
         {
-            // A first line that starts with any of the starters, ignoring case, decides
-            // immediately, as with "SELECT id FROM t" or "let x = 1".
-            if (firstLine.StartsWith(start, StringComparison.OrdinalIgnoreCase))
+            // A first line that starts with any of the starters, in the same case, decides
+            // immediately, as with "SELECT id FROM t" or "let x = 1"; prose such as "Let me
+            // explain" is not code.
+            if (firstLine.StartsWith(start, StringComparison.Ordinal))
                 return true;
         }
 

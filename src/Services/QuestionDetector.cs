@@ -313,8 +313,17 @@ public static class QuestionDetector
             }
         }
 
-        // Short comparison like "Recall and Precision"
-        if (IsShortComparison(lowerStripped, stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length))
+        // Trailing punctuation is trimmed so that 'Is,' or 'What.' still matches the word sets
+        // below.
+        var firstWord = stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[0]
+                                .TrimEnd(',', '.', '!', '?', ';', ':')
+                                .ToLowerInvariant();
+
+        // Short comparison like "Recall and Precision"; a sentence that opens with a wh-word, an
+        // auxiliary or an imperative verb is already a question and keeps its own words below.
+        if (!WhWords.Contains(firstWord) && !AuxiliaryWords.Contains(firstWord)
+            && !InterviewImperativeVerbs.Any(verb => lowerStripped.StartsWith(verb + " ", StringComparison.OrdinalIgnoreCase))
+            && IsShortComparison(lowerStripped, stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length))
         {
             // This branch rewrites instead of only punctuating: 'Recall and Precision' becomes
             // 'Difference between Recall and Precision?'. ' and ' or ' or ' needs a word on each
@@ -358,12 +367,6 @@ public static class QuestionDetector
                 return true;
             }
         }
-
-        // Trailing punctuation is trimmed so that 'Is,' or 'What.' still matches the word sets
-        // below.
-        var firstWord = stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[0]
-                                .TrimEnd(',', '.', '!', '?', ';', ':')
-                                .ToLowerInvariant();
 
         // Imperative verbs at the very start: "explain X", "implement X", "design X".
         foreach (var verb in InterviewImperativeVerbs)

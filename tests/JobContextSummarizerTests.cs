@@ -41,6 +41,24 @@ public sealed class JobContextSummarizerTests
     }
 
     [Fact]
+    public void Summarize_ScoresLinesOnlyForWholeTechNames()
+    {
+        var summary = JobContextSummarizer.Summarize("Services in Go and C.\nWork closely with product and sales daily.", null,
+            "Built payment APIs in Go\nGoing to local cafes on weekends");
+
+        Assert.Equal(
+            """
+            CORE TECH STACK: Go, C
+
+            KEY TECHNICAL REQUIREMENTS & ARCHITECTURE:
+            • Services in Go and C
+
+            CANDIDATE BACKGROUND & RESUME EXPERIENCE:
+            • Built payment APIs in Go
+            """.ReplaceLineEndings(), summary);
+    }
+
+    [Fact]
     public void Summarize_FallsBackToFilteredLinesWhenNoneScore()
     {
         var summary = JobContextSummarizer.Summarize("Friendly office near the park\nok\nTeam lunches every Friday", null);

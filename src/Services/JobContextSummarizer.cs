@@ -190,13 +190,7 @@ public static class JobContextSummarizer
 
         foreach (var token in KnownTechTokens)
         {
-            var escaped = Regex.Escape(token);
-            // A token counts only when the start of the text, whitespace, a comma, semicolon,
-            // slash, parenthesis or bracket comes before it, and one of those, a period, ? or !,
-            // or the end of the text comes after it. In "C#, ASP.NET" the token "C" is not found
-            // because # follows it, and ".NET" is not found because P precedes it.
-            var pattern = $@"(?i)(?<=^|[\s,;/()\[\]])" + escaped + @"(?=[\s,;/()\[\].?!]|$)";
-            if (Regex.IsMatch(text, pattern))
+            if (NamesTech(text, token))
             {
                 if (seen.Add(token))
                 {
@@ -205,6 +199,18 @@ public static class JobContextSummarizer
             }
         }
         return detected;
+    }
+
+    /// <summary>
+    /// A token counts only when the start of the text, whitespace, a comma, semicolon, slash,
+    /// parenthesis or bracket comes before it, and one of those, a period, ? or !, or the end of
+    /// the text comes after it. In "C#, ASP.NET" the token "C" is not found because # follows it,
+    /// and ".NET" is not found because P precedes it.
+    /// </summary>
+    private static bool NamesTech(string text, string token)
+    {
+        var pattern = $@"(?i)(?<=^|[\s,;/()\[\]])" + Regex.Escape(token) + @"(?=[\s,;/()\[\].?!]|$)";
+        return Regex.IsMatch(text, pattern);
     }
 
     private static List<string> FilterBoilerplateLines(string text)
@@ -266,10 +272,11 @@ public static class JobContextSummarizer
             var lower = clean.ToLowerInvariant();
             int score = 0;
 
-            // Each keyword found adds 1 and each detected tech name adds 2, both by plain
-            // substring match. "Design and build APIs on Kafka" scores 3 for design, build and
-            // api, plus 2 for Kafka if it was detected, giving 5. With a threshold of 2, one tech
-            // name or two keywords are enough.
+            // Each keyword found by plain substring match adds 1, and each detected tech name
+            // that the line names as a whole term, by NamesTech's rule, adds 2, so "C" or "Go"
+            // does not count inside other words. "Design and build APIs on Kafka" scores 3 for
+            // design, build and api, plus 2 for Kafka if it was detected, giving 5. With a
+            // threshold of 2, one tech name or two keywords are enough.
             foreach (var kw in highImpactKeywords)
             {
                 if (lower.Contains(kw)) score++;
@@ -277,7 +284,7 @@ public static class JobContextSummarizer
 
             foreach (var tech in seenTech)
             {
-                if (lower.Contains(tech.ToLowerInvariant())) score += 2;
+                if (NamesTech(clean, tech)) score += 2;
             }
 
             if (score >= 2)
@@ -320,8 +327,8 @@ public static class JobContextSummarizer
             if (clean.Contains("@") && clean.Contains(".")) continue;
             // Skips lines with a phone-like digit run: an optional country code, three digits with
             // optional parentheses, three more, then four, with an optional dash, dot or space
-            // between groups, as in "+1 555.123.4567".
-            if (Regex.IsMatch(clean, @"\+?\d{1,3}[-.\s]?\(?\d{3}\)?[-.\s]?\d{3}[-.\s]?\d{4}")) continue;
+            // between groups, as in "+1 555.123.4567" or "(555) 123-4567".
+            if (Regex.IsMatch(clean, @"(?:\+?\d{1,3}[-.\s]?)?\(?\d{3}\)?[-.\s]?\d{3}[-.\s]?\d{4}")) continue;
 
             // The discard phrases and the scoring below both test the unstripped line in lower
             // case, while the text that is kept is the stripped form.
@@ -339,15 +346,15 @@ public static class JobContextSummarizer
             int score = 0;
 
             // Each action verb adds 2, so one verb alone reaches the threshold of 2. Any metric
-            // marker adds 2, once only, and each tech name adds 1. "Reduced latency by 40% using
-            // Redis" scores 2 + 2 + 1 = 5 when Redis was detected.
+            // marker adds 2, once only, and each tech name named as a whole term adds 1. "Reduced
+            // latency by 40% using Redis" scores 2 + 2 + 1 = 5 when Redis was detected.
             foreach (var kw in impactKeywords)
             {
                 if (lower.Contains(kw)) score += 2;
             }
 
             if (lower.Contains("%") || lower.Contains("$") || 
-                lower.Contains("ms") || lower.Contains("latency") || 
+                Regex.IsMatch(lower, @"\d\s?ms\b") || lower.Contains("latency") || 
                 lower.Contains("users") || lower.Contains("throughput"))
             {
                 score += 2;
@@ -355,7 +362,7 @@ public static class JobContextSummarizer
 
             foreach (var tech in techStack)
             {
-                if (lower.Contains(tech.ToLowerInvariant())) score += 1;
+                if (NamesTech(clean, tech)) score += 1;
             }
 
             if (score >= 2)

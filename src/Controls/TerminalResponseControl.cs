@@ -492,7 +492,8 @@ namespace ScreenAssist.Controls
                         paragraph.Inlines.Add(biRun);
                         break;
                         
-                    // Header runs get a fixed size of base plus 1.5, e.g. 14.5 at 13.
+                    // Header runs get a size of base plus 1.5, e.g. 14.5 at 13; UpdateFontSize
+                    // keeps it there.
                     case InlineSpanType.Header:
                         var hRun = new System.Windows.Documents.Run(span.Text)
                         {
@@ -808,7 +809,7 @@ namespace ScreenAssist.Controls
         /// Any other Border child is treated as a code card, and its code box is taken from grid
         /// child 1 inside a ScrollViewer, matching CreateCodeBlockCard. Both kinds get a line
         /// height of 1.45 times the base size; code text keeps its half-point reduction and floor
-        /// of 9.
+        /// of 9, and header runs, the only runs with a size of their own, stay 1.5 above the base.
         /// </summary>
         private void UpdateFontSize()
         {
@@ -821,6 +822,11 @@ namespace ScreenAssist.Controls
                     if (rtb.Document != null)
                     {
                         rtb.Document.LineHeight = 1.45 * _fontSize;
+                        foreach (var run in rtb.Document.Blocks.OfType<System.Windows.Documents.Paragraph>().SelectMany(p => p.Inlines))
+                        {
+                            if (run.ReadLocalValue(System.Windows.Documents.TextElement.FontSizeProperty) != DependencyProperty.UnsetValue)
+                                run.FontSize = _fontSize + 1.5;
+                        }
                     }
                 }
                 else if (child is Border card)

@@ -189,7 +189,7 @@ internal static class ScreenAssistApiClient
                 // stream keeps going. A null text is passed on as an empty string.
                 try
                 {
-                    var doc = JsonDocument.Parse(dataStr);
+                    using var doc = JsonDocument.Parse(dataStr);
                     var textElem = doc.RootElement.GetProperty("text");
                     onText(textElem.GetString() ?? "");
                 }
@@ -248,8 +248,9 @@ internal static class ScreenAssistApiClient
         cts.CancelAfter(TimeSpan.FromSeconds(20));
 
         // Both are declared outside the try so that they can be used after the timeout translation
-        // below.
-        HttpResponseMessage response;
+        // below. The response is released in the finally on every outcome; by then its body has
+        // been read, and its status stays readable.
+        HttpResponseMessage? response = null;
         string body;
         // An OperationCanceledException becomes a TimeoutException only when neither the caller
         // cancelled nor the session was revoked. The revocation exception thrown here passes
@@ -273,6 +274,10 @@ internal static class ScreenAssistApiClient
         catch (OperationCanceledException) when (!token.IsCancellationRequested && !IsSessionRevoked)
         {
             throw new TimeoutException("Transcription timed out - the server may still be starting up.");
+        }
+        finally
+        {
+            response?.Dispose();
         }
 
         // For a failed status, the raw body is put into the message. For example, a 500 gives

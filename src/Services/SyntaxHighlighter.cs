@@ -251,7 +251,8 @@ namespace ScreenAssist.Services
                 {
                     int start = i;
                     i += 2;
-                    while (i < n && !(code[i - 1] == '*' && code[i] == '/')) i++;
+                    // The closing '*' must follow the opening one, so "/*/" does not end there.
+                    while (i < n && !(i - 2 > start && code[i - 1] == '*' && code[i] == '/')) i++;
                     // Steps past the closing '/' only when one was found, which keeps i within n
                     // for the slice.
                     if (i < n) i++;

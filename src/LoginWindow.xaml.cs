@@ -20,7 +20,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Input = System.Windows.Input.Keyboard;
 
 namespace ScreenAssist;
 
@@ -107,16 +106,16 @@ public partial class LoginWindow : Window
             // The hotkeys repeat the in-window shortcuts. If registration throws, it is only
             // traced, and the in-window key handling in Window_PreviewKeyDown still works.
             _hotkeys = new GlobalHotkeyManager(this);
-            _hotkeys.Register(System.Windows.Input.Key.Q, GlobalHotkeyModifiers.Alt, () => Close());
-            _hotkeys.Register(System.Windows.Input.Key.B, GlobalHotkeyModifiers.Control, () => ToggleBlackBackground());
-            _hotkeys.Register(System.Windows.Input.Key.Up, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(0.08));
-            _hotkeys.Register(System.Windows.Input.Key.Down, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(-0.08));
-            _hotkeys.Register(System.Windows.Input.Key.OemPlus, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(0.08));
-            _hotkeys.Register(System.Windows.Input.Key.OemMinus, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(-0.08));
+            _hotkeys.Register(Key.Q, GlobalHotkeyModifiers.Alt, () => Close());
+            _hotkeys.Register(Key.B, GlobalHotkeyModifiers.Control, () => ToggleBlackBackground());
+            _hotkeys.Register(Key.Up, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(0.08));
+            _hotkeys.Register(Key.Down, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(-0.08));
+            _hotkeys.Register(Key.OemPlus, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(0.08));
+            _hotkeys.Register(Key.OemMinus, GlobalHotkeyModifiers.Alt, () => AdjustOpacity(-0.08));
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Trace.WriteLine($"[LoginWindow] Failed to register hotkeys: {ex.Message}");
+            Trace.WriteLine($"[LoginWindow] Failed to register hotkeys: {ex.Message}");
         }
     }
 
@@ -144,7 +143,7 @@ public partial class LoginWindow : Window
             _isHardBlack = true;
             // A fresh, unfrozen brush, so ToggleBlackBackground can later animate it rather than
             // replace it.
-            WindowFrame.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x00, 0x00, 0x00));
+            WindowFrame.Background = new SolidColorBrush(Color.FromRgb(0x00, 0x00, 0x00));
         }
         // Applies the stored flag in both directions; OnSourceInitialized only ever turns
         // exclusion on.
@@ -178,24 +177,24 @@ public partial class LoginWindow : Window
     /// Hover only brightens the border when it is not focused; MouseLeave returns it to the default
     /// brush under the same condition.
     /// </summary>
-    private void InputBorder_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+    private void InputBorder_MouseEnter(object sender, MouseEventArgs e)
     {
         if (sender is Border border && !IsInputBorderFocused(border))
-            border.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x45, 0xFF, 0xFF, 0xFF)); // hover
+            border.BorderBrush = new SolidColorBrush(Color.FromArgb(0x45, 0xFF, 0xFF, 0xFF)); // hover
     }
 
-    private void InputBorder_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+    private void InputBorder_MouseLeave(object sender, MouseEventArgs e)
     {
         if (sender is Border border && !IsInputBorderFocused(border))
-            border.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF)); // default
+            border.BorderBrush = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF)); // default
     }
 
-    private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         => _dragHelper.OnMouseDown(e);
 
     private void InputBox_GotFocus(object sender, RoutedEventArgs e)
     {
-        var brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x00, 0x7A, 0xFF));
+        var brush = new SolidColorBrush(Color.FromRgb(0x00, 0x7A, 0xFF));
         if (sender == EmailBox)
             EmailBorder.BorderBrush = brush;
         else if (sender == PasswordBox || sender == PasswordVisibleBox)
@@ -207,7 +206,7 @@ public partial class LoginWindow : Window
     /// </summary>
     private void InputBox_LostFocus(object sender, RoutedEventArgs e)
     {
-        var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF));
+        var brush = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF));
         if (sender == EmailBox)
             EmailBorder.BorderBrush = brush;
         else if (sender == PasswordBox || sender == PasswordVisibleBox)
@@ -252,7 +251,7 @@ public partial class LoginWindow : Window
     /// Keeps PasswordBox.Password current while the plain box is shown, because PrimaryButton_Click
     /// reads only PasswordBox.
     /// </summary>
-    private void PasswordVisibleBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void PasswordVisibleBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         if (_isPasswordVisible)
         {
@@ -260,16 +259,16 @@ public partial class LoginWindow : Window
         }
     }
 
-    private void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // With Alt held, WPF reports Key.System and puts the real key in SystemKey; for Alt+Up,
         // e.Key is System and effectiveKey becomes Up.
-        var effectiveKey = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
-        bool alt = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Alt) == System.Windows.Input.ModifierKeys.Alt;
-        bool ctrl = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) == System.Windows.Input.ModifierKeys.Control;
+        var effectiveKey = e.Key == Key.System ? e.SystemKey : e.Key;
+        bool alt = (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt;
+        bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
 
         // Escape cancels in-progress Google Sign-In.
-        if (effectiveKey == System.Windows.Input.Key.Escape && _isWaitingForGoogle)
+        if (effectiveKey == Key.Escape && _isWaitingForGoogle)
         {
             // Escape is checked first and only while a Google attempt is pending; otherwise it
             // falls through unhandled.
@@ -280,7 +279,7 @@ public partial class LoginWindow : Window
 
         // Alt+Q, Ctrl+Q and Alt+F4 all close only this window; the ✕ button instead shuts down the
         // whole application.
-        if (((alt || ctrl) && effectiveKey == System.Windows.Input.Key.Q) || (alt && effectiveKey == System.Windows.Input.Key.F4))
+        if (((alt || ctrl) && effectiveKey == Key.Q) || (alt && effectiveKey == Key.F4))
         {
             Close();
             e.Handled = true;
@@ -290,7 +289,7 @@ public partial class LoginWindow : Window
         if (ctrl)
         {
             // Ctrl + B or Ctrl + T toggles Black Theme
-            if (effectiveKey == System.Windows.Input.Key.B || effectiveKey == System.Windows.Input.Key.T)
+            if (effectiveKey == Key.B || effectiveKey == Key.T)
             {
                 ToggleBlackBackground();
                 e.Handled = true;
@@ -306,10 +305,10 @@ public partial class LoginWindow : Window
         if (isCtrlOrAlt)
         {
             // Increase opacity
-            bool increase = effectiveKey == System.Windows.Input.Key.Up ||
-                            effectiveKey == System.Windows.Input.Key.OemPlus ||
-                            effectiveKey == System.Windows.Input.Key.Add ||
-                            effectiveKey == System.Windows.Input.Key.OemCloseBrackets;
+            bool increase = effectiveKey == Key.Up ||
+                            effectiveKey == Key.OemPlus ||
+                            effectiveKey == Key.Add ||
+                            effectiveKey == Key.OemCloseBrackets;
             if (increase)
             {
                 AdjustOpacity(0.08);
@@ -318,10 +317,10 @@ public partial class LoginWindow : Window
             }
 
             // Decrease opacity
-            bool decrease = effectiveKey == System.Windows.Input.Key.Down ||
-                            effectiveKey == System.Windows.Input.Key.OemMinus ||
-                            effectiveKey == System.Windows.Input.Key.Subtract ||
-                            effectiveKey == System.Windows.Input.Key.OemOpenBrackets;
+            bool decrease = effectiveKey == Key.Down ||
+                            effectiveKey == Key.OemMinus ||
+                            effectiveKey == Key.Subtract ||
+                            effectiveKey == Key.OemOpenBrackets;
             if (decrease)
             {
                 AdjustOpacity(-0.08);
@@ -331,9 +330,9 @@ public partial class LoginWindow : Window
         }
     }
 
-    private void Window_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+    private void Window_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
-        if (Input.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control))
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
             // Each wheel event moves opacity 0.05 whatever the size of Delta; only its sign is
             // used.
@@ -350,8 +349,8 @@ public partial class LoginWindow : Window
     {
         _isHardBlack = !_isHardBlack;
 
-        var transparentTint = System.Windows.Media.Color.FromArgb(0x70, 0x10, 0x10, 0x14);
-        var prettyBlack = System.Windows.Media.Color.FromRgb(0x00, 0x00, 0x00);
+        var transparentTint = Color.FromArgb(0x70, 0x10, 0x10, 0x14);
+        var prettyBlack = Color.FromRgb(0x00, 0x00, 0x00);
         var targetColor = _isHardBlack ? prettyBlack : transparentTint;
 
         // A frozen brush cannot be animated, so in that case the background is replaced without a
@@ -645,8 +644,8 @@ public partial class LoginWindow : Window
     {
         StatusText.Text = message;
         StatusText.Foreground = isError 
-            ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0x6B, 0x6B)) 
-            : new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x34, 0xC7, 0x59));
+            ? new SolidColorBrush(Color.FromRgb(0xFF, 0x6B, 0x6B)) 
+            : new SolidColorBrush(Color.FromRgb(0x34, 0xC7, 0x59));
     }
 
     /// <summary>
@@ -686,7 +685,7 @@ public partial class LoginWindow : Window
             // One turn every 0.9 s, repeated until SetBusy(false) removes the animation.
             var rotate = new DoubleAnimation(0, 360, TimeSpan.FromSeconds(0.9))
             {
-                RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever
+                RepeatBehavior = RepeatBehavior.Forever
             };
             SpinnerRotate.BeginAnimation(RotateTransform.AngleProperty, rotate);
         }

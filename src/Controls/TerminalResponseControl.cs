@@ -407,7 +407,7 @@ namespace ScreenAssist.Controls
         /// </summary>
         private UIElement CreateTerminalTextBlock(string text)
         {
-            var rtb = new System.Windows.Controls.RichTextBox
+            var rtb = new RichTextBox
             {
                 Tag = "TerminalText", // Tag to identify for font size updates
                 IsReadOnly = true,
@@ -444,7 +444,7 @@ namespace ScreenAssist.Controls
                 PagePadding = new Thickness(0),
                 TextAlignment = TextAlignment.Left,
                 LineHeight = 1.45 * _fontSize,
-                LineStackingStrategy = System.Windows.LineStackingStrategy.BlockLineHeight
+                LineStackingStrategy = LineStackingStrategy.BlockLineHeight
             };
             
             var paragraph = new System.Windows.Documents.Paragraph
@@ -664,7 +664,7 @@ namespace ScreenAssist.Controls
                 FontSize = 10.5,
                 Padding = new Thickness(7, 2, 7, 2),
                 Margin = new Thickness(0),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                HorizontalAlignment = HorizontalAlignment.Right,
                 Background = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
                 BorderBrush = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255)),
                 Foreground = new SolidColorBrush(Color.FromRgb(234, 234, 239)),
@@ -716,7 +716,7 @@ namespace ScreenAssist.Controls
 
             // Code text is half a point smaller than the base size but never below 9: 13 gives
             // 12.5, and 9 stays 9. Line height still follows the full base size.
-            var rtb = new System.Windows.Controls.RichTextBox
+            var rtb = new RichTextBox
             {
                 IsReadOnly = true,
                 Background = Brushes.Transparent,
@@ -736,7 +736,7 @@ namespace ScreenAssist.Controls
                 PagePadding = new Thickness(0),
                 TextAlignment = TextAlignment.Left,
                 LineHeight = 1.45 * _fontSize,
-                LineStackingStrategy = System.Windows.LineStackingStrategy.BlockLineHeight
+                LineStackingStrategy = LineStackingStrategy.BlockLineHeight
             };
 
             var paragraph = new System.Windows.Documents.Paragraph
@@ -816,7 +816,7 @@ namespace ScreenAssist.Controls
             for (int i = 0; i < BlocksPanel.Children.Count; i++)
             {
                 var child = BlocksPanel.Children[i];
-                if (child is System.Windows.Controls.RichTextBox rtb && rtb.Tag as string == "TerminalText")
+                if (child is RichTextBox rtb && rtb.Tag as string == "TerminalText")
                 {
                     rtb.FontSize = _fontSize;
                     if (rtb.Document != null)
@@ -833,7 +833,7 @@ namespace ScreenAssist.Controls
                 {
                     if (card.Child is Grid g && g.Children.Count > 1)
                     {
-                        if (g.Children[1] is ScrollViewer sv && sv.Content is System.Windows.Controls.RichTextBox codeRtb)
+                        if (g.Children[1] is ScrollViewer sv && sv.Content is RichTextBox codeRtb)
                         {
                             codeRtb.FontSize = Math.Max(_fontSize - 0.5, 9);
                             if (codeRtb.Document != null) 

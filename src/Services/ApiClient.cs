@@ -112,7 +112,7 @@ internal static class ScreenAssistApiClient
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", RequireSessionToken());
 
             using var response = await Http.SendAsync(request, token);
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 HandleUnauthorized();
                 return null;
@@ -150,12 +150,12 @@ internal static class ScreenAssistApiClient
         // arrives, instead of buffering the whole answer first.
         using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         // 426 is checked before 401, and neither reply body is read.
-        if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired)
+        if (response.StatusCode == HttpStatusCode.UpgradeRequired)
         {
             throw new InvalidOperationException("This version of Torvezo AI is no longer supported. Please update.");
         }
 
-        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
             HandleUnauthorized();
             // Surfaces revocation as a cancellation, so callers that already treat cancellation
@@ -258,12 +258,12 @@ internal static class ScreenAssistApiClient
         try
         {
             response = await Http.SendAsync(request, cts.Token);
-            if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired)
+            if (response.StatusCode == HttpStatusCode.UpgradeRequired)
             {
                 throw new InvalidOperationException("This version of Torvezo AI is no longer supported. Please update.");
             }
 
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 HandleUnauthorized();
                 throw new OperationCanceledException("Session revoked");
@@ -319,14 +319,14 @@ internal static class ScreenAssistApiClient
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             cts.CancelAfter(TimeSpan.FromSeconds(10));
             using var response = await Http.SendAsync(request, cts.Token);
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 HandleUnauthorized();
                 return (false, "Session expired. Please sign in again.");
             }
             // Only 402 yields a hard-block message. When the body has no detail string or is not
             // JSON, the fixed upgrade text is used.
-            if (response.StatusCode == System.Net.HttpStatusCode.PaymentRequired)
+            if (response.StatusCode == HttpStatusCode.PaymentRequired)
             {
                 // Pull the detail string off the body so the UI
                 // can show the exact message the backend sends.
@@ -372,7 +372,7 @@ internal static class ScreenAssistApiClient
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             cts.CancelAfter(TimeSpan.FromSeconds(10));
             using var response = await Http.SendAsync(request, cts.Token);
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 HandleUnauthorized();
                 return null;
@@ -413,7 +413,7 @@ internal static class ScreenAssistApiClient
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             cts.CancelAfter(TimeSpan.FromSeconds(10));
             using var response = await Http.SendAsync(request, cts.Token);
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 HandleUnauthorized();
                 return null;

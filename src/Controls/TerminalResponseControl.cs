@@ -461,7 +461,7 @@ namespace ScreenAssist.Controls
 
             // Header color; these brushes are created for each block, so every rebuild makes new
             // instances.
-            var boldBrush       = new SolidColorBrush(Color.FromRgb(88, 166, 255));   // blue
+            var headerBrush     = new SolidColorBrush(Color.FromRgb(88, 166, 255));   // blue
             var codeBg          = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255));
             var codeFg          = new SolidColorBrush(Color.FromRgb(255, 224, 130));   // amber
             
@@ -499,7 +499,7 @@ namespace ScreenAssist.Controls
                         {
                             FontWeight = FontWeights.Bold,
                             FontSize = _fontSize + 1.5,
-                            Foreground = boldBrush
+                            Foreground = headerBrush
                         };
                         hRun.SetValue(System.Windows.Markup.XmlAttributeProperties.XmlSpaceProperty, "preserve");
                         paragraph.Inlines.Add(hRun);

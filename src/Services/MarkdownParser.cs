@@ -169,23 +169,23 @@ public static class MarkdownParser
                 }
 
                 var afterFence = afterMatches[(unclosedInMatches + 3)..];
-                var newlineIdx2 = afterFence.IndexOfAny(new[] { '\r', '\n' });
-                if (newlineIdx2 >= 0)
+                var newlineIdx = afterFence.IndexOfAny(new[] { '\r', '\n' });
+                if (newlineIdx >= 0)
                 {
-                    var lang = afterFence[..newlineIdx2].Trim();
-                    var content2 = afterFence[newlineIdx2..].TrimStart('\r', '\n');
+                    var lang = afterFence[..newlineIdx].Trim();
+                    var content = afterFence[newlineIdx..].TrimStart('\r', '\n');
                     blocks.Add(new ResponseBlockItem(
                         ResponseBlockType.CodeBlock,
-                        content2,
+                        content,
                         string.IsNullOrEmpty(lang) ? null : lang));
                 }
                 else
                 {
-                    var lang2 = afterFence.Trim();
+                    var lang = afterFence.Trim();
                     blocks.Add(new ResponseBlockItem(
                         ResponseBlockType.CodeBlock,
                         string.Empty,
-                        string.IsNullOrEmpty(lang2) ? null : lang2));
+                        string.IsNullOrEmpty(lang) ? null : lang));
                 }
             }
             else

@@ -441,11 +441,11 @@ public static class QuestionDetector
         var blockers = new[] { "here and there", "now and then", "back and forth", "up and down",
             "yes and no", "more and more", "less and less", "sooner or later",
             "true or false", "right or wrong", "day and night" };
-        foreach (var blank in blockers)
+        foreach (var blocker in blockers)
         {
             // A blocker must equal the whole phrase, so it stops only input that is exactly that
             // idiom.
-            if (lower.Equals(blank, StringComparison.OrdinalIgnoreCase)) return false;
+            if (lower.Equals(blocker, StringComparison.OrdinalIgnoreCase)) return false;
         }
         return true;
     }

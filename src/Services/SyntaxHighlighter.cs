@@ -153,8 +153,8 @@ namespace ScreenAssist.Services
             // The second attempt drops a trailing run of digits and dots, so "python3" and
             // "python3.11" resolve to "python" and "html5" to "html"; "c++" is unchanged because
             // it ends in '+'.
-            var key2 = Regex.Replace(key, @"[0-9.]+$", "");
-            if (KnownLanguages.TryGetValue(key2, out meta)) return meta;
+            var unversionedKey = Regex.Replace(key, @"[0-9.]+$", "");
+            if (KnownLanguages.TryGetValue(unversionedKey, out meta)) return meta;
             // Unmatched hints still get a label: "es6" (stripped to "es", which is not known
             // either) comes back with key "es6" and display "ES6" in the default colours. Its key
             // is never one of the special keys, so Tokenize applies only the generic rules to such

@@ -386,13 +386,11 @@ namespace ScreenAssist.Controls
             {
                 if (block.Type == ResponseBlockType.CodeBlock)
                 {
-                    var codeCard = CreateCodeBlockCard(block.Content, block.Language);
-                    BlocksPanel.Children.Add(codeCard);
+                    BlocksPanel.Children.Add(CreateCodeBlockCard(block.Content, block.Language));
                 }
                 else
                 {
-                    var textRTB = CreateTerminalTextBlock(block.Content);
-                    BlocksPanel.Children.Add(textRTB);
+                    BlocksPanel.Children.Add(CreateTerminalTextBlock(block.Content));
                 }
             }
 
@@ -764,8 +762,7 @@ namespace ScreenAssist.Controls
                             paragraph.Inlines.Add(new System.Windows.Documents.LineBreak());
                         if (lines[l].Length > 0)
                         {
-                            var subToken = new SyntaxToken(lines[l], token.Type);
-                            var subRun = SyntaxHighlighter.CreateRun(subToken);
+                            var subRun = SyntaxHighlighter.CreateRun(new SyntaxToken(lines[l], token.Type));
                             subRun.SetValue(System.Windows.Markup.XmlAttributeProperties.XmlSpaceProperty, "preserve");
                             paragraph.Inlines.Add(subRun);
                         }

@@ -160,7 +160,7 @@ namespace ScreenAssist.Services
             // is never one of the special keys, so Tokenize applies only the generic rules to such
             // code.
             return new LanguageMeta(key, key.ToUpperInvariant(),
-                Color.FromRgb(88, 166, 255), Color.FromRgb(0, 122, 255));
+                DefaultLanguage.AccentColor, DefaultLanguage.DotColor);
         }
 
         // ── Universal Tokenizer ────────────────────────────────────────────

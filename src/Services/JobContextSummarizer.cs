@@ -207,11 +207,16 @@ public static class JobContextSummarizer
     /// the text comes after it. In "C#, ASP.NET" the token "C" is not found because # follows it,
     /// and ".NET" is not found because P precedes it.
     /// </summary>
-    private static bool NamesTech(string text, string token)
-    {
-        var pattern = $@"(?i)(?<=^|[\s,;/()\[\]])" + Regex.Escape(token) + @"(?=[\s,;/()\[\].?!]|$)";
-        return Regex.IsMatch(text, pattern);
-    }
+    private static bool NamesTech(string text, string token) => TechPatterns[token].IsMatch(text);
+
+    /// <summary>
+    /// One pattern per known token, built once, because every posting and resume line is tested
+    /// against each detected token.
+    /// </summary>
+    private static readonly Dictionary<string, Regex> TechPatterns = KnownTechTokens.ToDictionary(
+        token => token,
+        token => new Regex(@"(?i)(?<=^|[\s,;/()\[\]])" + Regex.Escape(token) + @"(?=[\s,;/()\[\].?!]|$)"),
+        StringComparer.OrdinalIgnoreCase);
 
     private static List<string> FilterBoilerplateLines(string text)
     {

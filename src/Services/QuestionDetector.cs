@@ -318,11 +318,14 @@ public static class QuestionDetector
         var firstWord = stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[0]
                                 .TrimEnd(',', '.', '!', '?', ';', ':')
                                 .ToLowerInvariant();
+        // Each verb must be followed by a space, so 'code' does not match 'codebase' and 'list'
+        // does not match 'listen'.
+        var opensWithImperative = InterviewImperativeVerbs.Any(verb => lowerStripped.StartsWith(verb + " ", StringComparison.OrdinalIgnoreCase));
 
         // Short comparison like "Recall and Precision"; a sentence that opens with a wh-word, an
         // auxiliary or an imperative verb is already a question and keeps its own words below.
         if (!WhWords.Contains(firstWord) && !AuxiliaryWords.Contains(firstWord)
-            && !InterviewImperativeVerbs.Any(verb => lowerStripped.StartsWith(verb + " ", StringComparison.OrdinalIgnoreCase))
+            && !opensWithImperative
             && IsShortComparison(lowerStripped, stripped.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length))
         {
             // This branch rewrites instead of only punctuating: 'Recall and Precision' becomes
@@ -369,15 +372,10 @@ public static class QuestionDetector
         }
 
         // Imperative verbs at the very start: "explain X", "implement X", "design X".
-        foreach (var verb in InterviewImperativeVerbs)
+        if (opensWithImperative)
         {
-            // Each verb must be followed by a space, so 'code' does not match 'codebase' and
-            // 'list' does not match 'listen'.
-            if (lowerStripped.StartsWith(verb + " ", StringComparison.OrdinalIgnoreCase))
-            {
-                cleanedQuestion = EnsureQuestionForm(stripped);
-                return true;
-            }
+            cleanedQuestion = EnsureQuestionForm(stripped);
+            return true;
         }
 
         // A leading auxiliary signals a yes/no question.
